@@ -58,7 +58,8 @@ public class PlayerTests
     [Fact]
     public void Menu_OpensWithDefaults_ThenWithTheSavedSettings_AndAnEmptySizeSavesNothing()
     {
-        Assert.Equal(("8", "1000"), (Value(Run()[0], "sizeXtxt"), Value(Run()[0], "seedTxt")));
+        string first = Run()[0];
+        Assert.Equal(("8", "1000"), (Value(first, "sizeXtxt"), Value(first, "seedTxt")));
 
         Run("sizeXtxt 12", "seedTxt 5", "epsilonSlider 0.2", "toggleTraccia on", "ParseAndSave");
         Run("sizeYtxt", "seedTxt 9", "ParseAndSave");
