@@ -33,17 +33,18 @@ public static class Player
         string line;
         while (!Engine.quit && (line = Console.ReadLine()) != null)
         {
-            if (line.Trim() == "")
+            string command = line.Trim();
+            if (command == "")
             {
                 continue;
             }
             try
             {
-                Execute(line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries));
+                Execute(command.Split(' ', StringSplitOptions.RemoveEmptyEntries));
             }
             catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException || e is InvalidCastException)
             {
-                Console.WriteLine("not known: " + line.Trim());
+                Console.WriteLine("not known: " + command);
                 continue;
             }
             Print();

@@ -64,11 +64,9 @@ public static class Scenes
         return floor.gameObject;
     }
 
-    static T Make<T>(string name, Transform parent = null) where T : Component
+    static T Make<T>(string name) where T : Component
     {
-        var gameObject = new GameObject(name);
-        gameObject.transform.SetParent(parent);
-        return gameObject.AddComponent<T>();
+        return new GameObject(name).AddComponent<T>();
     }
 
     // Gives each public UI field of the script a control of its own, named after the field.
