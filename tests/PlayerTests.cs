@@ -56,12 +56,12 @@ public class PlayerTests
     }
 
     [Fact]
-    public void Menu_OpensWithDefaults_ThenWithTheSavedSettings_AndAnEmptySizeSavesNothing()
+    public void Menu_OpensWithDefaults_ThenWithTheSavedSettings_EvenWithAnEmptyThreshold_AndAnEmptySizeSavesNothing()
     {
         string first = Run()[0];
         Assert.Equal(("8", "1000"), (Value(first, "sizeXtxt"), Value(first, "seedTxt")));
 
-        Run("sizeXtxt 12", "seedTxt 5", "epsilonSlider 0.2", "toggleTraccia on", "ParseAndSave");
+        Run("sizeXtxt 12", "seedTxt 5", "epsilonSlider 0.2", "toggleTraccia on", "sogliaTxt", "ParseAndSave");
         Run("sizeYtxt", "seedTxt 9", "ParseAndSave");
 
         string screen = Run()[0];
@@ -86,7 +86,7 @@ public class PlayerTests
     [Fact]
     public void Genera_OpensAMazeOfTheTypedSize_TheSameSeedGivingTheSameMaze()
     {
-        string[] maze = Grid(Run("sizeXtxt 12", "sizeYtxt 9", "seedTxt 42", "Genera").Last());
+        string[] maze = Grid(Run("sizeXtxt 12", "sizeYtxt 9", "seedTxt 42", "sogliaTxt", "Genera").Last());
         Assert.Equal(9, maze.Length);
         Assert.All(maze, row => Assert.Equal(12, row.Length));
         Assert.Equal(1, string.Concat(maze).Count(c => c == 'A'));

@@ -116,7 +116,8 @@ public class DataMenu : MonoBehaviour
         else
             seed = -1;
 
-        soglia = float.Parse(sogliaTxt.text.Replace(",", "."), CultureInfo.InvariantCulture);
+        if (sogliaTxt.text.CompareTo("") != 0)
+            soglia = float.Parse(sogliaTxt.text.Replace(",", "."), CultureInfo.InvariantCulture);
         ConvergenceOn = toggleConvergenza.isOn;
         withTraccia = toggleTraccia.isOn;
         SaveGame();
@@ -158,7 +159,8 @@ public class DataMenu : MonoBehaviour
             seed = -1;
         
         
-        soglia = float.Parse(sogliaTxt.text.Replace(",", "."), CultureInfo.InvariantCulture);
+        if (sogliaTxt.text.CompareTo("") != 0)
+            soglia = float.Parse(sogliaTxt.text.Replace(",", "."), CultureInfo.InvariantCulture);
         ConvergenceOn = toggleConvergenza.isOn;
         withTraccia = toggleTraccia.isOn;
         SaveGame();
