@@ -1,5 +1,10 @@
+using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
@@ -96,5 +101,30 @@ public class RulesTests
         Assert.True(episodes >= 4);
         Assert.Equal(episodes, environment.agent.episode);
         Assert.True(environment.agent.passo <= environment.minSteps);
+    }
+
+    [Fact]
+    public void BatchMode_LogsEachTrial_ThenTheMeanEpisodesWithAndWithoutTraces()
+    {
+        // one value of each parameter but the traces and their decay: one trial without traces, then three with
+        Environment environment = NewEnvironment();
+        foreach (string name in new[] { "alfaL", "epsilonL", "sizeL", "goalRL", "wallRL" })
+        {
+            FieldInfo field = typeof(Environment).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
+            field.SetValue(environment, new[] { ((float[])field.GetValue(environment))[0] });
+        }
+        var log = new StringWriter();
+        TextWriter error = Console.Error;
+        Console.SetError(log);
+        var steps = (IEnumerator)typeof(Environment).GetMethod("BatchMode", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(environment, null);
+        while (steps.MoveNext())
+        {
+        }
+        Console.SetError(error);
+
+        float[] episodes = Regex.Matches(log.ToString(), @"numero di episodi: (\d+)").Select(m => float.Parse(m.Groups[1].Value)).ToArray();
+        Assert.Equal(4, episodes.Length);
+        Assert.Contains("parametro withTraccia0 con una media di: " + episodes[0] + "\n", log.ToString());
+        Assert.Contains("parametro withTraccia1 con una media di: " + (episodes[1] + episodes[2] + episodes[3]) / 3 + "\n", log.ToString());
     }
 }

@@ -157,7 +157,7 @@ public class Environment : MonoBehaviour
         {
             if (values[myKV] != 0) {
                 if (myKV.Item1 == "withTraccia")
-                    result.AppendLine("parametro " + myKV.Item1 + myKV.Item2 + " con una media di: " + (values[myKV] / ((timesD + timesND) / 2)));
+                    result.AppendLine("parametro " + myKV.Item1 + myKV.Item2 + " con una media di: " + (values[myKV] / (myKV.Item2 == 0 ? timesND : timesD)));
                 else if (myKV.Item1 == "decay")
                     result.AppendLine("parametro " + myKV.Item1 + myKV.Item2 + " con una media di: " + (values[myKV] / (timesD / 3)));
                 else
