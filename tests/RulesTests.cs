@@ -124,7 +124,7 @@ public class RulesTests
 
         float[] episodes = Regex.Matches(log.ToString(), @"numero di episodi: (\d+)").Select(m => float.Parse(m.Groups[1].Value)).ToArray();
         Assert.Equal(4, episodes.Length);
-        Assert.Contains("parametro withTraccia0 con una media di: " + episodes[0] + "\n", log.ToString());
-        Assert.Contains("parametro withTraccia1 con una media di: " + (episodes[1] + episodes[2] + episodes[3]) / 3 + "\n", log.ToString());
+        Assert.Contains("parametro withTraccia0 con una media di: " + episodes[0] + System.Environment.NewLine, log.ToString());
+        Assert.Contains("parametro withTraccia1 con una media di: " + (episodes[1] + episodes[2] + episodes[3]) / 3 + System.Environment.NewLine, log.ToString());
     }
 }
