@@ -92,7 +92,7 @@ public static class LabyrinthGenerator
 
             if(cur.Item1 != goal.Item1 || cur.Item2 != goal.Item2)
             {
-                for (int i = 0; i <= 3; i++)
+                for (int i = 0; i < (int)Agent.actions.SIZE; i++)
                 {
                     Agent.actions act = (Agent.actions)i;
                     if (tempGraph.ContainsKey((cur.Item1, cur.Item2, act)))

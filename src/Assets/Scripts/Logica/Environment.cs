@@ -205,7 +205,7 @@ public class Environment : MonoBehaviour
     {
 
         List<Agent.actions> possibleBetter = new List<Agent.actions>();
-        for (int i = 0; i< 4; i++) {
+        for (int i = 0; i< (int)Agent.actions.SIZE; i++) {
             var act = (Agent.actions)i;
             if (q[(stateWAction.Item1,stateWAction.Item2,act)]<q[stateWAction])
                 possibleBetter.Add(act);
@@ -218,7 +218,7 @@ public class Environment : MonoBehaviour
 
     internal Agent.actions GetRandomAction()
     {
-        return (Agent.actions)UnityEngine.Random.Range(0, 4);
+        return (Agent.actions)UnityEngine.Random.Range(0, (int)Agent.actions.SIZE);
     }
 
     internal void ResetState((int, int) nextState)
