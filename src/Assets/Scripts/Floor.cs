@@ -14,8 +14,8 @@ public class Floor : MonoBehaviour
     public Image nordArrow;
     public Image sudArrow;
 
-    Color arrowColor = new Color(0.866f, 0.254f, 0.141f);
-    Color greedyArrowColor = new Color(0.27f, 0.949f, 0.282f);
+    Color greedyArrowColor = new Color(0.866f, 0.254f, 0.141f);
+    Color randomArrowColor = new Color(0.27f, 0.949f, 0.282f);
 
 
     internal void setNordQ(string qValue)
@@ -48,19 +48,19 @@ public class Floor : MonoBehaviour
 
     internal void LightEast(bool greedy)
     {
-        eastArrow.color = greedy ? arrowColor : greedyArrowColor;
+        eastArrow.color = greedy ? greedyArrowColor : randomArrowColor;
     }
     internal void LightWeast(bool greedy)
     {
-        weastArrow.color = greedy ? arrowColor : greedyArrowColor;
+        weastArrow.color = greedy ? greedyArrowColor : randomArrowColor;
     }
     internal void LightNord(bool greedy)
     {
-        nordArrow.color = greedy ? arrowColor : greedyArrowColor;
+        nordArrow.color = greedy ? greedyArrowColor : randomArrowColor;
     }
     internal void LightSud(bool greedy)
     {
-        sudArrow.color = greedy ? arrowColor : greedyArrowColor;
+        sudArrow.color = greedy ? greedyArrowColor : randomArrowColor;
     }
 
 }
