@@ -204,14 +204,14 @@ public class Environment : MonoBehaviour
     internal Agent.actions GetRandomAction(Dictionary<(int, int, Agent.actions), float> q, (int, int, Agent.actions) stateWAction)
     {
 
-        List<Agent.actions> possibleBetter = new List<Agent.actions>();
+        List<Agent.actions> possibleWorse = new List<Agent.actions>();
         for (int i = 0; i< (int)Agent.actions.SIZE; i++) {
             var act = (Agent.actions)i;
             if (q[(stateWAction.Item1,stateWAction.Item2,act)]<q[stateWAction])
-                possibleBetter.Add(act);
+                possibleWorse.Add(act);
         }
-        if (possibleBetter.Count > 0)
-            return possibleBetter[UnityEngine.Random.Range(0, possibleBetter.Count)];
+        if (possibleWorse.Count > 0)
+            return possibleWorse[UnityEngine.Random.Range(0, possibleWorse.Count)];
         return GetRandomAction();
 
     }
