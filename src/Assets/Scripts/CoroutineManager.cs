@@ -165,8 +165,7 @@ public class CoroutineManager : MonoBehaviour
 
         if (x == -1 && jumpInt.text.CompareTo("") != 0)
         {
-            string unparsedInt = jumpInt.text;
-            agent.turniEpisode = int.Parse(Regex.Replace(unparsedInt, "[^a-zA-Z0-9 ]", ""));
+            agent.turniEpisode = int.Parse(Regex.Replace(jumpInt.text, "[^a-zA-Z0-9 ]", ""));
         }
         else if (x != -1)
         {
